@@ -15,9 +15,9 @@ namespace es_registry_client
         /// </summary>
         public const Int32 REGISTRY_PORT = 4556;
         /// <summary>
-        /// DNS name or IP of the ES Registry Server.
+        /// DNS name or IP of the ES Registry Server. A caller may set it before Connect.
         /// </summary>
-        public const string REGISTRY_IP = @"registry-host.example";
+        public static string REGISTRY_IP = @"registry-host.example";
         /// <summary>
         /// The ES client network socket.
         /// </summary>
