@@ -72,9 +72,9 @@ namespace es_registry_client.stubs
                 {
                     buffer.AddRange(new ArraySegment<Byte>(msg, 0, bytes));
                     // The two-byte prefix, in machine byte order, counts the payload bytes only.
-                    while (buffer.Count >= 2 && BitConverter.ToUInt16(buffer.ToArray(), 0) + 2 <= buffer.Count)
+                    Int32 length;
+                    while (buffer.Count >= 2 && (length = BitConverter.ToUInt16(buffer.ToArray(), 0)) + 2 <= buffer.Count)
                     {
-                        Int32 length = BitConverter.ToUInt16(buffer.ToArray(), 0);
                         Byte[] packet = buffer.GetRange(0, length + 2).ToArray();
                         buffer.RemoveRange(0, length + 2);
                         Console.WriteLine("{0} bytes: {1}", length, Encoding.UTF8.GetString(packet, 2, length));
