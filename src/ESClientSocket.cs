@@ -48,6 +48,13 @@ namespace es_registry_client
         {
             try
             {
+                // A socket whose connection was lost can't connect again, so a new one of the
+                // same kind takes its place; options set on the old one don't carry over.
+                if (!ESClientSocket.sock.Connected && ESClientSocket.sock.LocalEndPoint != null)
+                {
+                    ESClientSocket.sock.Close();
+                    ESClientSocket.init(ESClientSocket.sock.AddressFamily, ESClientSocket.sock.SocketType, ESClientSocket.sock.ProtocolType);
+                }
                 ESClientSocket.sock.Connect(ESClientSocket.REGISTRY_IP, ESClientSocket.REGISTRY_PORT);
             }
             catch

@@ -68,7 +68,7 @@ namespace es_registry_client.tests
         }
 
         [Fact]
-        public void ServerClosingGivesNullAndSetsIsClosing()
+        public void ServerClosingGivesNullSetsIsClosingAndSendRecvReconnects()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, ESClientSocket.REGISTRY_PORT);
             listener.Start();
@@ -78,6 +78,11 @@ namespace es_registry_client.tests
                 listener.AcceptSocket().Close();
                 Assert.Null(ESClientSocket.SendRecv("hello"));
                 Assert.True(ESClientSocket.isClosing);
+                listener.Stop();
+                // The failed keep-alive marks the lost connection, and the next request reconnects.
+                ESClientSocket.Send(Encoding.UTF8.GetBytes("keep-alive"));
+                this.server.Start();
+                Assert.Equal(Encoding.UTF8.GetBytes("again"), ESClientSocket.SendRecv("again"));
             }
             finally
             {
