@@ -29,15 +29,15 @@ namespace es_registry_client
         private static List<Byte> buffer;
 
         /// <summary>
-        /// Initializes the specified address family.
+        /// Initializes the socket with the specified address family, socket type and protocol.
         /// </summary>
-        /// <param name="addFam">The add fam.</param>
-        /// <param name="sType">Type of the s.</param>
-        /// <param name="pType">Type of the p.</param>
-        public static void init(AddressFamily addFam, SocketType sType, ProtocolType pType)
+        /// <param name="addressFamily">The address family.</param>
+        /// <param name="socketType">The socket type.</param>
+        /// <param name="protocolType">The protocol type.</param>
+        public static void init(AddressFamily addressFamily, SocketType socketType, ProtocolType protocolType)
         {
             // Must run before Connect, SendRecv or Send, since they all use this socket.
-            ESClientSocket.sock = new Socket(addFam, sType, pType);
+            ESClientSocket.sock = new Socket(addressFamily, socketType, protocolType);
         }
 
         /// <summary>
