@@ -161,7 +161,7 @@ namespace es_registry_client
         }
 
         /// <summary>
-        /// Sends a request to the Reqgistry, and waits for its response message.
+        /// Sends a request to the Registry, and waits for its response message.
         /// </summary>
         /// <param name="theMsg">The string based request message.</param>
         /// <returns>The string based response message.</returns>
